@@ -1,0 +1,4 @@
+CREATE TABLE [dbo].[Table] (
+    [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+    [Name] NVARCHAR (50) NULL
+);

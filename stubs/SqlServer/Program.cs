@@ -74,7 +74,7 @@ class Session(TcpClient client, MySqlConnection db)
                     Send();
                 }
             }
-            catch (Exception e) when (e is EndOfStreamException or IOException)
+            catch (IOException) // also EndOfStreamException: the client has gone
             {
             }
         }

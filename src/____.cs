@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Transactions;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
@@ -48,6 +49,7 @@ namespace TSTest
                 Assert.AreEqual(1, context.Tables.Count());
             }
             AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+            ExceptionDispatchInfo workerError = null;
             TransactionOptions options = new TransactionOptions
             {
                 IsolationLevel = IsolationLevel.ReadCommitted
@@ -71,16 +73,22 @@ namespace TSTest
 
                 ThreadPool.QueueUserWorkItem(data =>
                 {
-                    using (new TransactionScope(TransactionScopeOption.Required, options2))
+                    try
                     {
-                        using (TestEntities context = new TestEntities())
+                        using (new TransactionScope(TransactionScopeOption.Required, options2))
                         {
-                            // Read uncommitted sees the other transaction's unsaved insert, giving
-                            // 2 rows. A failed assertion here runs on a pool thread, so it never
-                            // reaches the test runner, and Set is then skipped, leaving WaitOne
-                            // blocked.
-                            Assert.AreEqual(2, context.Tables.Count());
+                            using (TestEntities context = new TestEntities())
+                            {
+                                // Read uncommitted sees the other transaction's unsaved insert,
+                                // giving 2 rows. A failure here is kept and thrown again on the
+                                // test thread.
+                                Assert.AreEqual(2, context.Tables.Count());
+                            }
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        workerError = ExceptionDispatchInfo.Capture(e);
                     }
 
                     autoResetEvent.Set();
@@ -89,6 +97,7 @@ namespace TSTest
                 // Blocks until the worker has counted; the outer scope must stay open meanwhile,
                 // or the uncommitted row would already be rolled back.
                 autoResetEvent.WaitOne();
+                workerError?.Throw();
             }
 
             // Scope left without Complete, so the insert is rolled back and only the seeded row
@@ -108,6 +117,7 @@ namespace TSTest
         public void 不可重复读_测试()
         {
             AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+            ExceptionDispatchInfo workerError = null;
             TransactionOptions options = new TransactionOptions
             {
                 IsolationLevel = IsolationLevel.ReadCommitted
@@ -129,16 +139,23 @@ namespace TSTest
 
                 ThreadPool.QueueUserWorkItem(data =>
                 {
-                    using (TransactionScope innerScope = new TransactionScope(TransactionScopeOption.Required, options2))
+                    try
                     {
-                        using (TestEntities context = new TestEntities())
+                        using (TransactionScope innerScope = new TransactionScope(TransactionScopeOption.Required, options2))
                         {
-                            context.Tables.First().Name = "赵大海";
-                            context.SaveChanges();
+                            using (TestEntities context = new TestEntities())
+                            {
+                                context.Tables.First().Name = "赵大海";
+                                context.SaveChanges();
+                            }
+                            // Complete commits the update, so the outer transaction's second read
+                            // returns the new name, which is the non-repeatable read.
+                            innerScope.Complete();
                         }
-                        // Complete commits the update, so the outer transaction's second read
-                        // returns the new name, which is the non-repeatable read.
-                        innerScope.Complete();
+                    }
+                    catch (Exception e)
+                    {
+                        workerError = ExceptionDispatchInfo.Capture(e);
                     }
 
                     autoResetEvent.Set();
@@ -147,6 +164,7 @@ namespace TSTest
                 // Waiting orders the steps: the second read must happen only after the worker
                 // commits.
                 autoResetEvent.WaitOne();
+                workerError?.Throw();
 
                 using (TestEntities context = new TestEntities())
                 {
@@ -164,6 +182,7 @@ namespace TSTest
         public void 幻读_测试()
         {
             AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+            ExceptionDispatchInfo workerError = null;
             TransactionOptions options = new TransactionOptions
             {
                 IsolationLevel = IsolationLevel.RepeatableRead
@@ -183,24 +202,32 @@ namespace TSTest
 
                 ThreadPool.QueueUserWorkItem(data =>
                 {
-                    using (TransactionScope innerScope = new TransactionScope(TransactionScopeOption.Required, options2))
+                    try
                     {
-                        using (TestEntities context = new TestEntities())
+                        using (TransactionScope innerScope = new TransactionScope(TransactionScopeOption.Required, options2))
                         {
-                            context.Tables.Add(new Table()
+                            using (TestEntities context = new TestEntities())
                             {
-                                Id = System.Guid.NewGuid(),
-                                Name = "赵大海"
-                            });
-                            context.SaveChanges();
+                                context.Tables.Add(new Table()
+                                {
+                                    Id = System.Guid.NewGuid(),
+                                    Name = "赵大海"
+                                });
+                                context.SaveChanges();
+                            }
+                            innerScope.Complete();
                         }
-                        innerScope.Complete();
+                    }
+                    catch (Exception e)
+                    {
+                        workerError = ExceptionDispatchInfo.Capture(e);
                     }
 
                     autoResetEvent.Set();
                 });
 
                 autoResetEvent.WaitOne();
+                workerError?.Throw();
 
                 using (TestEntities context = new TestEntities())
                 {
